@@ -119,7 +119,7 @@ namespace VelraTra
             Expression queryExpr = Expression.Equal(leftExpr, rightExpr);
             Expression<Func<T, bool>> expr = Expression.Lambda<Func<T, bool>>(queryExpr, paramExpression);
 
-            Expression<Func<T, bool>> filter = True<T>();
+            Expression<Func<T, bool>> filter = False<T>();
             filter = Or<T>(filter, expr);
             return filter;
         }
@@ -141,7 +141,7 @@ namespace VelraTra
             Expression rightExpr = null;
             Expression queryExpr = null;
 
-            Expression<Func<T, bool>> filter = True<T>();
+            Expression<Func<T, bool>> filter = False<T>();
             foreach (KeyValuePair<String, object> item in dicProperty)
             {
                 String propertyName = item.Key;

@@ -150,6 +150,15 @@ namespace VelraTra.Tests
         }
 
         [Fact]
+        public void PredicateBuilderOrMatchesAnyCondition()
+        {
+            var one = Layer().List<Category>().Where(PredicateBuilder.Or<Category>("Name", "Books"));
+            var either = Layer().List<Category>().Where(PredicateBuilder.Or<Category>(new Dictionary<string, object> { { "Name", "Books" }, { "Id", 4 } }));
+            Assert.Equal(new[] { 2 }, one.Select(c => c.Id).ToArray());
+            Assert.Equal(new[] { 2, 4 }, either.Select(c => c.Id).OrderBy(i => i).ToArray());
+        }
+
+        [Fact]
         public void EncryptThenDecryptGivesTheTextBack()
         {
             string cipher = Extension.Encrypt("secret text", true);
