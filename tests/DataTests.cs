@@ -39,7 +39,10 @@ namespace VelraTra.Tests
         {
             Layer().InsertOrUpdate<Category>(HttpUtility.UrlEncode("{\"Id\":6,\"Name\":\"Games\",\"ParentId\":1}"));
             Layer().InsertOrUpdate<Category>(HttpUtility.UrlEncode("{\"Id\":2,\"Name\":\"Comics\",\"ParentId\":4}"));
-            Layer().InsertOrUpdate(new Category { Id = 4, Name = "Songs" });
+            var layer = Layer();
+            var music = layer.Get<Category>(c => c.Id == 4);
+            music.Name = "Songs";
+            layer.InsertOrUpdate(music);
             Assert.Equal(new object[] { "Games", 1 }, new object[] { Row(6).Name, Row(6).ParentId });
             Assert.Equal(new object[] { "Comics", 4 }, new object[] { Row(2).Name, Row(2).ParentId });
             Assert.Equal("Songs", Row(4).Name);
