@@ -224,11 +224,11 @@ namespace VelraTra
             {
                 if (item.Equals(resultDic.Last()))
                 {
-                    result += "<a href=" + url + item.Key + ">" + item.Value + "</a>";
+                    result += "<a href=\"" + HttpUtility.HtmlAttributeEncode(url + item.Key) + "\">" + HttpUtility.HtmlEncode(item.Value) + "</a>";
                 }
                 else
                 {
-                    result += "<a href=" + url + item.Key + ">" + item.Value + "</a>" + prefix;
+                    result += "<a href=\"" + HttpUtility.HtmlAttributeEncode(url + item.Key) + "\">" + HttpUtility.HtmlEncode(item.Value) + "</a>" + prefix;
                 }
             }
             return result;

@@ -218,7 +218,10 @@ namespace VelraTra
         {
             String keyName = GetPrimaryKeyName<T>();
             T RequestItem = Get<T>(keyName, valueKey);
-            context.GetTable<T>().DeleteOnSubmit(RequestItem);
+            if (RequestItem != null)
+            {
+                context.GetTable<T>().DeleteOnSubmit(RequestItem);
+            }
             context.SubmitChanges();
         }
 
@@ -388,9 +391,9 @@ namespace VelraTra
                     if (!dic.Keys.Contains(keyItem))
                     {
                         dic.Add(keyItem, title);
+                        T parent = Get<T>(keyName, parrenId);
+                        Reserve(parent);
                     }
-                    T parent = Get<T>(keyName, parrenId);
-                    Reserve(parent);
                 }
             };
 
@@ -437,8 +440,8 @@ namespace VelraTra
                             if (!list.Contains(childItem))
                             {
                                 list.Add(childItem);
+                                Recursive(childOfChildList);
                             }
-                            Recursive(childOfChildList);
                         }
                     };
 

@@ -98,8 +98,11 @@ namespace VelraTra.Tests
         [Fact]
         public void TreeReverseLinksFromTheRootDown()
         {
-            Assert.Equal("<a href=/c?id=1>Root</a> > <a href=/c?id=2>Books</a> > <a href=/c?id=3>Novels</a>",
+            using (var db = new ShopContext()) db.ExecuteCommand("UPDATE Category SET Name = 'Books & CDs' WHERE Id = 2");
+            Assert.Equal("<a href=\"/c?id=1\">Root</a> > <a href=\"/c?id=2\">Books &amp; CDs</a> > <a href=\"/c?id=3\">Novels</a>",
                 Layer().TreeReverse<Category>(3, "ParentId", "Name", "/c?id=", " > "));
+            using (var db = new ShopContext()) db.ExecuteCommand("UPDATE Category SET ParentId = 1 WHERE Id = 1");
+            Assert.Equal("<a href=\"/c?id=1\">Root</a>", Layer().TreeReverse<Category>(1, "ParentId", "Name", "/c?id=", " > "));
             Assert.Equal("", Layer().TreeReverse<Category>(99, "ParentId", "Name", "/c?id=", " > "));
         }
 
@@ -129,8 +132,10 @@ namespace VelraTra.Tests
         public void DeleteRemovesByKeyByJsonIdsAndBySubtree()
         {
             Layer().Delete<Category>(4);
+            Layer().Delete<Category>(99);
             Layer().Delete<Category>("[1,99]");
             Assert.Equal(new[] { 2, 3, 5 }, Ids());
+            using (var db = new ShopContext()) db.ExecuteCommand("UPDATE Category SET ParentId = 3 WHERE Id = 3");
             Layer().DeleteRecursive<Category>("[3]", "ParentId");
             Assert.Equal(new[] { 2 }, Ids());
         }
