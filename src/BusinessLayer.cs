@@ -21,7 +21,6 @@ namespace VelraTra
         public void RenderWrite(Object obj)
         {
             HttpContext context = HttpContext.Current;
-            JavaScriptSerializer serializer = new JavaScriptSerializer();
             String json = serializer.Serialize(obj);
             context.Response.ContentType = "application/json";
             context.Response.Write(json);
@@ -35,10 +34,8 @@ namespace VelraTra
         /// <returns></returns>
         public T Deserialize<T>(String request) where T : class
         {
-            T item = null;
             request = HttpUtility.UrlDecode(request, Encoding.Default);
-            item = serializer.Deserialize<T>(request);
-            return item;
+            return serializer.Deserialize<T>(request);
         }
 
         /// <summary>
@@ -49,10 +46,8 @@ namespace VelraTra
         /// <returns></returns>
         public object GetValue(Object obj, String attributeName)
         {
-            object result = null;
             PropertyInfo propertyInfo = obj.GetType().GetProperty(attributeName);
-            result = propertyInfo.GetValue(obj, null);
-            return result;
+            return propertyInfo.GetValue(obj, null);
         }
 
         /// <summary>
@@ -63,11 +58,9 @@ namespace VelraTra
         /// <returns></returns>
         public T InsertOrUpdate<T>(String request) where T : class
         {
-            T result = default(T);
             request = HttpUtility.UrlDecode(request, Encoding.Default);
             T item = serializer.Deserialize<T>(request);
-            result = base.InsertOrUpdate<T>(item);
-            return result;
+            return base.InsertOrUpdate<T>(item);
         }
 
         /// <summary>

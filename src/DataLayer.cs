@@ -41,11 +41,9 @@ namespace VelraTra
         //Gets property value.
         private object GetValue<T>(T item, String propertyName) where T : class
         {
-            object value = null;
             Type type = typeof(T);
             PropertyInfo propertyInfo = type.GetProperty(propertyName);
-            value = propertyInfo.GetValue(item, null);
-            return value;
+            return propertyInfo.GetValue(item, null);
         }
 
         //Gets a item by property name and value.
@@ -66,8 +64,7 @@ namespace VelraTra
         private List<T> GetList<T>(Dictionary<String, object> dicProperty) where T : class
         {
             Expression<Func<T, bool>> predicate = PredicateBuilder.And<T>(dicProperty);
-            List<T> list = List<T>().Where(predicate).ToList();
-            return list;
+            return List<T>().Where(predicate).ToList();
         }
 
         //Sets value in item.
@@ -82,7 +79,7 @@ namespace VelraTra
         //Checks object is existed.
         private bool Exists<T>(T item) where T : class
         {
-            return (context.GetTable<T>().Contains(item) == true);
+            return context.GetTable<T>().Contains(item);
         }
 
         #region Public Method
@@ -113,8 +110,7 @@ namespace VelraTra
         /// <returns>Entity Item</returns>
         public T InsertOrUpdate<T>(T item) where T : class
         {
-            bool isExist = Exists<T>(item);
-            if (isExist)
+            if (Exists<T>(item))
             {
                 //Update in context
                 T originalState = context.GetTable<T>().GetOriginalEntityState(item);
@@ -253,8 +249,7 @@ namespace VelraTra
         /// <returns></returns>
         public IQueryable<T> List<T>() where T : class
         {
-            IQueryable<T> items = context.GetTable<T>().AsQueryable();
-            return items;
+            return context.GetTable<T>().AsQueryable();
         }
 
         /// <summary>

@@ -47,9 +47,7 @@ namespace VelraTra
             Expression queryExpr = Expression.Equal(leftExpr, rightExpr);
             Expression<Func<T, bool>> expr = Expression.Lambda<Func<T, bool>>(queryExpr, paramExpression);
 
-            Expression<Func<T, bool>> filter = True<T>();
-            filter = And<T>(filter, expr);
-            return filter;
+            return And<T>(True<T>(), expr);
         }
 
         /// <summary>
@@ -119,9 +117,7 @@ namespace VelraTra
             Expression queryExpr = Expression.Equal(leftExpr, rightExpr);
             Expression<Func<T, bool>> expr = Expression.Lambda<Func<T, bool>>(queryExpr, paramExpression);
 
-            Expression<Func<T, bool>> filter = False<T>();
-            filter = Or<T>(filter, expr);
-            return filter;
+            return Or<T>(False<T>(), expr);
         }
 
         /// <summary>
