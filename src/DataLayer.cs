@@ -163,11 +163,11 @@ namespace VelraTra
                 List<T> listToInsert = new List<T>();
                 foreach (var item in valueFirst)
                 {
-                    T permission = new T();
-                    permission = SetValue<T>(permission, propertyNameFirst, item);
-                    permission = SetValue<T>(permission, propertyNameSecond, valueSecond);
+                    T newItem = new T();
+                    newItem = SetValue<T>(newItem, propertyNameFirst, item);
+                    newItem = SetValue<T>(newItem, propertyNameSecond, valueSecond);
 
-                    listToInsert.Add(permission);
+                    listToInsert.Add(newItem);
                 }
                 context.GetTable<T>().InsertAllOnSubmit(listToInsert);
                 context.SubmitChanges();
@@ -374,20 +374,20 @@ namespace VelraTra
 
             String keyName = GetPrimaryKeyName<T>();
 
-            Action<T> Reserve = null;
-            Reserve = o =>
+            Action<T> AddWithParents = null;
+            AddWithParents = o =>
             {
                 if (o != null)
                 {
                     object keyItem = GetValue(o, keyName);
                     object title = GetValue(o, fielTitle);
-                    object parrenId = GetValue(o, fielParentName);
+                    object parentId = GetValue(o, fielParentName);
 
                     if (!dic.Keys.Contains(keyItem))
                     {
                         dic.Add(keyItem, title);
-                        T parent = Get<T>(keyName, parrenId);
-                        Reserve(parent);
+                        T parent = Get<T>(keyName, parentId);
+                        AddWithParents(parent);
                     }
                 }
             };
@@ -395,7 +395,7 @@ namespace VelraTra
             T currItem = Get<T>(keyName, valueKey);
             if (currItem != null)
             {
-                Reserve(currItem);
+                AddWithParents(currItem);
             }
 
             foreach (KeyValuePair<object, object> item in dic.Reverse())
